@@ -127,6 +127,7 @@ public enum RELogs
 {
    GENERIC,
    DEVICE_SEARCH,
+   USB = DEVICE_SEARCH,
    DATABASE,
    CLOUD,
    GSPRO_CONNECTOR

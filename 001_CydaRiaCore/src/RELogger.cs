@@ -262,17 +262,17 @@ namespace CydaRia.Core
         { return addExceptionLogMessage(ex, string.Empty); }
         public bool addExceptionLogMessage(Exception ex, string context)
         {
-            if (!enabled)
+            if (!thisLogInfo.enabled)
                 return true;
             bool result = false;;
-            if (logPathAndFile != String.Empty)
+            if (thisLogInfo.pathAndFile != String.Empty)
             {
                 string errMessage = "Experienced exception: " + ex.Message + "\n";
                 errMessage += "\tException Source: " + ex.Source + "\n";
                 errMessage += "\tInnerException: " + ex.InnerException?.ToString();
                 if (!context.Equals(string.Empty))
                     errMessage += "\n\tAdditional Context: " + context;
-                System.IO.File.AppendAllText(logPathAndFile, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + ": " + errMessage + "\n");
+                System.IO.File.AppendAllText(thisLogInfo.pathAndFile, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + ": " + errMessage + "\n");
                 result = true;
             }
             return result;

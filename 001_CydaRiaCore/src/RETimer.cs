@@ -97,6 +97,7 @@ namespace CydaRia.Core
             {
                 tickTimerExpiration = DateTime.Now.AddMilliseconds(tickTimerInterval).Ticks;
                 this.Start();
+                result = true;
             }
             return result;
         }

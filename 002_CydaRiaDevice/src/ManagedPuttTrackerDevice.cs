@@ -208,7 +208,7 @@ namespace CydaRia.Device
             else
             {
                 retVal = connectionAttemptStatus.CONNECTED;
-                updateAppStatus("", AppStatusColor.GREEN_OK);
+                updateAppStatus("", AppStatusColor.GREEN);
             }
 
             return retVal;
@@ -283,7 +283,7 @@ namespace CydaRia.Device
             consecutiveCheckForPuttFailures = 0;
 
             // Successfully received putt data from the device.
-            updateAppStatus(null, AppStatusColor.GREEN_OK);
+            updateAppStatus(null, AppStatusColor.GREEN);
             await Task.Delay(50);
             // Listeners hear CONNECTED only on a transition back from another status, not on every
             // successful poll.

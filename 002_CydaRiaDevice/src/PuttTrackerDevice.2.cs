@@ -39,7 +39,7 @@ namespace CydaRia.Device
 
                 // Lookup is keyed by hostname only, so a renamed device falls through to the
                 // REPT2401 default.
-                if (KnownDevices.GetKnownDevice(hostName, out kd))
+                if (KnownDevices.GetKnownDevice(hostName, ref kd))
                 {
                     // Known device type (not sure if know REPT2501s exist yet)
                     return kd.modelNum.Equals("REPT2501", StringComparison.OrdinalIgnoreCase) ? ModelNumber.REPT2501 : ModelNumber.REPT2401;
@@ -403,7 +403,7 @@ namespace CydaRia.Device
                                 assumeConnected = false;
                                 // Once the alternate address also fails, serial is the last
                                 // resort. On success it sets the method to SERIAL.
-                                return await establishConnectionSerial(hand_direction);
+                                return await establishConnectionSerial(hand_direction, attemptingGameMode);
                             }
                         }
                     }
@@ -420,7 +420,7 @@ namespace CydaRia.Device
                 updateAppStatus("Confirming direct/USB connection to CydaRia device...");
                 await Task.Delay(50);
 
-                if (await establishConnectionSerial (hand_direction))
+                if (await establishConnectionSerial (hand_direction, attemptingGameMode))
                 {
                     // rootUrl may be empty or stale on a serial success; it is only shown in the
                     // status text.

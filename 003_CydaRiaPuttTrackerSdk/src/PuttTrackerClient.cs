@@ -33,7 +33,7 @@ public sealed class PuttTrackerClient : IDisposable
         get
         {
             throwIfDisposed();
-            return _device.ManagedStatus == ManagedDeviceStatus.Connected;
+            return _device.ManagedStatus == ManagedDeviceStatus.CONNECTED;
         }
     }
 
@@ -69,7 +69,7 @@ public sealed class PuttTrackerClient : IDisposable
             toPreferredConnectionTypeString(client_options.PreferredConnectionType));
 
         // updatePreferredConnectionType is only called for Wifi or Usb, so Unknown never reaches
-        // the device as NONE.
+        // the device as UNKNOWN.
         if (client_options.PreferredConnectionType != PuttTrackerConnectionType.Unknown)
         {
             _device.updatePreferredConnectionType(toDeviceConnectionType(client_options.PreferredConnectionType));
@@ -237,7 +237,7 @@ public sealed class PuttTrackerClient : IDisposable
         {
             PuttTrackerConnectionType.Usb => ConnectionType.USB,
             PuttTrackerConnectionType.Wifi => ConnectionType.WIFI,
-            _ => ConnectionType.NONE,
+            _ => ConnectionType.UNKNOWN,
         };
     }
 
@@ -248,11 +248,11 @@ public sealed class PuttTrackerClient : IDisposable
     {
         return status switch
         {
-            ManagedDeviceStatus.Connecting => PuttTrackerConnectionStatus.Connecting,
-            ManagedDeviceStatus.Connected => PuttTrackerConnectionStatus.Connected,
-            ManagedDeviceStatus.LosingConnection => PuttTrackerConnectionStatus.LosingConnection,
-            ManagedDeviceStatus.Disconnected => PuttTrackerConnectionStatus.Disconnected,
-            ManagedDeviceStatus.Failed => PuttTrackerConnectionStatus.Failed,
+            ManagedDeviceStatus.CONNECTING => PuttTrackerConnectionStatus.Connecting,
+            ManagedDeviceStatus.CONNECTED => PuttTrackerConnectionStatus.Connected,
+            ManagedDeviceStatus.LOSING_CONNECTION => PuttTrackerConnectionStatus.LosingConnection,
+            ManagedDeviceStatus.DISCONNECTED => PuttTrackerConnectionStatus.Disconnected,
+            ManagedDeviceStatus.FAILED => PuttTrackerConnectionStatus.Failed,
             _ => PuttTrackerConnectionStatus.Unknown,
         };
     }
@@ -261,10 +261,10 @@ public sealed class PuttTrackerClient : IDisposable
     {
         return color switch
         {
-            AppStatusColor.INFO => PuttTrackerStatusSeverity.Info,
-            AppStatusColor.OK => PuttTrackerStatusSeverity.Success,
-            AppStatusColor.WARN => PuttTrackerStatusSeverity.Warning,
-            AppStatusColor.ERR => PuttTrackerStatusSeverity.Error,
+            AppStatusColor.GREY => PuttTrackerStatusSeverity.Info,
+            AppStatusColor.GREEN => PuttTrackerStatusSeverity.Success,
+            AppStatusColor.YELLOW => PuttTrackerStatusSeverity.Warning,
+            AppStatusColor.RED => PuttTrackerStatusSeverity.Error,
             _ => PuttTrackerStatusSeverity.Unknown,
         };
     }

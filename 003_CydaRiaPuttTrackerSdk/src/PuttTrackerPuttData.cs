@@ -1,3 +1,5 @@
+using CydaRia.Device;
+
 namespace CydaRia.PuttTracker.Sdk;
 
 public sealed class PuttTrackerPuttData

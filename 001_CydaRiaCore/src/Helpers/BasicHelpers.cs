@@ -5,7 +5,6 @@ using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using CydaRia.Core.Models;
 using CydaRia.Storage;
 
 public static class BasicHelpers
