@@ -53,6 +53,19 @@ public class StorageTests
     }
 
     [Fact]
+    public void AccountLoginStoresAProtectedPassword()
+    {
+        RESettings.setReAccountLoginInfo("golfer@example.com", "s3cret-putts", true);
+
+        AppSettings settings = RESettings.CurrentAppSettings;
+        Assert.Equal("golfer@example.com", settings.reAccountEmail);
+        Assert.NotEqual("", settings.reAccountPassword);
+        Assert.NotEqual("s3cret-putts", settings.reAccountPassword);
+        Assert.DoesNotContain("s3cret-putts", File.ReadAllText(REPaths.AppSettingsFile));
+        Assert.True(RESettings.CompleteAccountLoginInfoExists);
+    }
+
+    [Fact]
     public void EnsureCreatedMakesTheUserFolders()
     {
         REPaths.EnsureCreated();
