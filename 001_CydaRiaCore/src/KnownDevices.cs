@@ -367,22 +367,19 @@ namespace CydaRia.Core
         }
 
         /// <summary>
-        /// An empty list is never written. Returns true only when the file was written.
+        /// An empty list is written as []. Returns true only when the file was written.
         /// </summary>
         private static bool saveKnownDevicesJson()
         {
             bool result = false;
-            if (_devices.Count > 0)
+            try
             {
-                try
-                {
-                    var options = new JsonSerializerOptions { WriteIndented = true };
-                    string json_record_set = JsonSerializer.Serialize(_devices, options);
-                    File.WriteAllText(REPaths.KnownDevicesFile, json_record_set);
-                    result = true;
-                }
-                catch { }
+                var options = new JsonSerializerOptions { WriteIndented = true };
+                string json_record_set = JsonSerializer.Serialize(_devices, options);
+                File.WriteAllText(REPaths.KnownDevicesFile, json_record_set);
+                result = true;
             }
+            catch { }
             return result;
         }
 

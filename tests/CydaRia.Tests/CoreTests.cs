@@ -40,6 +40,12 @@ public class CoreTests
 
         // Without a serial and model nothing is stored.
         Assert.False(KnownDevices.AddKnownDevice("Tracker", "", ""));
+
+        // Removing the last device empties the file too, so it does not come back on the next read.
+        foreach (KnownDevice device in KnownDevices.Get().ToArray())
+            KnownDevices.RemoveKnownDevice(device.name);
+        Assert.Empty(KnownDevices.Get());
+        Assert.Equal("[]", File.ReadAllText(REPaths.KnownDevicesFile));
     }
 
     [Fact]
