@@ -310,6 +310,7 @@ namespace CydaRia.Core
         /// </summary>
         public static void RemoveKnownDevice(string name)
         {
+            loadKnownDevicesJson();
             for (int i = 0; i < _devices.Count; i++)
             {
                 if (_devices[i].name.Equals(name, StringComparison.OrdinalIgnoreCase))
@@ -342,19 +343,20 @@ namespace CydaRia.Core
         }
 
         /// <summary>
-        /// The file is read only while the cache is empty. A missing or unreadable file gives an
-        /// empty list.
+        /// The file is read only while the cache is empty or the file was unreadable. A missing or
+        /// unreadable file gives an empty list; an unreadable one is then not overwritten.
         /// </summary>
         private static void loadKnownDevicesJson()
         {
-            if (_devices.Count < 1)
+            if (_devices.Count < 1 || _fileUnreadable)
             {
                 string contents = string.Empty;
                 try
                 {
                     contents = File.ReadAllText(REPaths.KnownDevicesFile);
+                    _fileUnreadable = false;
                 }
-                catch { }
+                catch { _fileUnreadable = File.Exists(REPaths.KnownDevicesFile); }
                 if (contents != String.Empty)
                 {
                     _devices = JsonSerializer.Deserialize<List<KnownDevice>>(contents)!;
@@ -372,6 +374,8 @@ namespace CydaRia.Core
         private static bool saveKnownDevicesJson()
         {
             bool result = false;
+            if (_fileUnreadable)
+                return result;
             try
             {
                 var options = new JsonSerializerOptions { WriteIndented = true };
@@ -384,6 +388,7 @@ namespace CydaRia.Core
         }
 
         private static List<KnownDevice> _devices = new List<KnownDevice>();
+        private static bool _fileUnreadable = false;
     }
 
 }

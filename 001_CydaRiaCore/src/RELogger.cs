@@ -250,6 +250,7 @@ namespace CydaRia.Core
                 System.IO.File.AppendAllText(thisLogInfo.pathAndFile, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + ": " + message + "\n");
                 thisLogInfo.currentlyActive = true;
                 activeLogs[log_reference] = thisLogInfo;
+                result = true;
             }
             else
             {

@@ -186,8 +186,7 @@ namespace CydaRia.Device
         }
 
         /// <summary>
-        /// Unlike updateDeviceHostname, this does not rebuild rootUrl or reset
-        /// consecutiveConnectFails, so rootUrl keeps whatever it held before.
+        /// Unlike updateDeviceHostname, this does not reset consecutiveConnectFails.
         /// </summary>
         public bool updateDeviceHostIP(string new_device_ip, ref string erroMsg)
         {
@@ -197,13 +196,16 @@ namespace CydaRia.Device
             if (new_device_ip.Equals(string.Empty) && activeConnectionMethod == ConnectionMethod.HTTP_IP)
             {
                 activeConnectionMethod = hostName != string.Empty ? ConnectionMethod.HTTP_HOSTNAME : ConnectionMethod.SERIAL;
+                rootUrl = hostName.Equals(string.Empty) ? string.Empty : "http://" + hostName + ".local";
             }
             else
             {
 
             // A new IP moves a serial connection to HTTP_IP but leaves an existing HTTP method
-            // unchanged.
+            // unchanged. rootUrl follows the IP whenever that is the method.
             activeConnectionMethod = (activeConnectionMethod == ConnectionMethod.SERIAL) ? ConnectionMethod.HTTP_IP : activeConnectionMethod;
+            if (activeConnectionMethod == ConnectionMethod.HTTP_IP && !hostIP.Equals(string.Empty))
+                rootUrl = "http://" + hostIP;
 
             }
 
@@ -679,7 +681,7 @@ namespace CydaRia.Device
             }
             else if (activeConnectionMethod == ConnectionMethod.SERIAL)
             {
-                ccPd.success = true;
+                ccPd.success = assumeConnected;
                 ccPd.puttId = 0;
             }
 

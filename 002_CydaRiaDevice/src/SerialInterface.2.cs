@@ -39,6 +39,9 @@ namespace CydaRia.Device
             // Always create a new serialPort, to avoid problems with ports known to be busy.
             if (!port_id.Equals(portID) || serialPort == null) // Don't need new serialPort?
             {
+                // The port being replaced may still be open from a timed-out handshake; close it so
+                // it is not left locked.
+                serialPort?.Close();
                 serialPort = new SerialPort(port_id, baud_rate);
 
                 // Set special CH9102 port characteristics, if CH9102 hardware
@@ -393,7 +396,7 @@ namespace CydaRia.Device
             if (!(putt_surface_stimp > 5 && putt_surface_stimp < 18))
                 return false;
 
-            return await requestSET_Async("PUTT_SURFACE_STIMP", putt_surface_stimp.ToString("0.#"));
+            return await requestSET_Async("PUTT_SURFACE_STIMP", putt_surface_stimp.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture));
         }
         #endregion Device Actions
 
@@ -477,8 +480,8 @@ namespace CydaRia.Device
 
                         RELogger.addEntry(RELogs.USB, "Serial port with Caption: " + caption + "....");
 
-                        // Only try ports whose caption names CH9102 or USB:
-                        if (caption.Contains("CH9102") || caption.Contains("USB"))
+                        // Only try ports whose caption names CH9102 or USB, and a COM port:
+                        if (caption.Contains("(COM") && (caption.Contains("CH9102") || caption.Contains("USB")))
                         {
                             // Pull the COM port name out of the caption.
                             deviceId = caption.Substring(caption.LastIndexOf("(COM")).Replace("(", string.Empty).Replace(")", string.Empty);
@@ -803,15 +806,15 @@ namespace CydaRia.Device
                                     }
                                     else
                                     {
-                                        // Any other non-empty line ends the loop as a failure,
-                                        // since the link is marked live and the loop keeps reading
-                                        // only while success is false and time remains.
+                                        // Any other non-empty line is a failure too.
                                         retObj.success = false;
                                         retObj.responseMsg = "Unexpected response to device command. Please try again.";
 
                                     }
 
                                     isConnected = true;
+                                    // Any answer ends the exchange, so a NAK keeps its message.
+                                    break;
                                 }
                                 else
                                 {

@@ -246,6 +246,10 @@ public sealed class TrackerStandIn
                 Stimp = value;
                 return "ACK";
             case "CMD/PUTTRESET":
+                if (value != string.Empty && value != "GAMEMODE" && !value.StartsWith("LEFT") && !value.StartsWith("RIGHT"))
+                {
+                    return "NAK:Unknown direction";
+                }
                 arm(value.StartsWith("LEFT") ? "LEFT" : "RIGHT", value.EndsWith("GAMEMODE"));
                 return "ACK";
             case "CMD/WIFICONNECT":

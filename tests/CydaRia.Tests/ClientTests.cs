@@ -2,6 +2,8 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading.Tasks;
+using CydaRia.Core;
+using CydaRia.Device;
 using CydaRia.PuttTracker.Sdk;
 using PuttTrackerStandIn;
 using Xunit;
@@ -101,6 +103,18 @@ public class ClientTests
         Assert.Contains("Connection attempt 1 of 3 failed. Will retry...", recorder.Messages);
         Assert.Contains(recorder.Messages, m => m.EndsWith("Trying http://" + rig.IpAddress));
         Assert.Equal(1, rig.Tracker.RequestCount);
+    }
+
+    [Fact]
+    public async Task ANewIpAddressIsUsedByTheNextConnect()
+    {
+        using StandInRig rig = new StandInRig(false);
+        PuttTrackerDevice device = new PuttTrackerDevice("", "127.0.0.1:" + SdkTests.freeLoopbackPort(), "WIFI");
+        string error_message = string.Empty;
+        Assert.True(device.updateDeviceHostIP(rig.IpAddress, ref error_message));
+
+        Assert.True(await device.establishConnection(SwingDirection.LEFT));
+        Assert.Equal("LEFT", rig.Tracker.Direction);
     }
 
     [Fact]

@@ -46,6 +46,11 @@ public class CoreTests
             KnownDevices.RemoveKnownDevice(device.name);
         Assert.Empty(KnownDevices.Get());
         Assert.Equal("[]", File.ReadAllText(REPaths.KnownDevicesFile));
+
+        // A removal that comes first reads the file before it looks for the device.
+        File.WriteAllText(REPaths.KnownDevicesFile, """[{ "name": "Tracker-0103999999", "serialNum": "RE0103999999", "modelNum": "REPT2401" }]""");
+        KnownDevices.RemoveKnownDevice("Tracker-0103999999");
+        Assert.Empty(KnownDevices.Get());
     }
 
     [Fact]

@@ -1,4 +1,7 @@
 using System;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using CydaRia.Core;
@@ -16,7 +19,11 @@ public sealed class UsbFixture : IDisposable
     public UsbFixture()
     {
         Rig = new StandInRig(true);
-        RESettings.Update(settings => settings.lastSerialPortId = string.Empty);
+        // A silent serial device on COM8, the port that the settings keep from an earlier session.
+        _silentDevice = Process.Start(new ProcessStartInfo("socat", "pty,raw,echo=0,link=COM8 pty,raw,echo=0,link=silent.tty"))!;
+        StandInRig.WaitFor(() => File.Exists("COM8"), 5000);
+        SilentPort = new FileInfo("COM8").ResolveLinkTarget(true)!.FullName;
+        RESettings.Update(settings => settings.lastSerialPortId = "COM8");
         Device = new PuttTrackerDevice("", "", "USB");
         Connected = Device.USB_Connect().Result;
     }
@@ -27,9 +34,15 @@ public sealed class UsbFixture : IDisposable
 
     public bool Connected { get; }
 
+    public string SilentPort { get; }
+
+    private readonly Process _silentDevice;
+
     public void Dispose()
     {
         Device.CloseConnections();
+        _silentDevice.Kill();
+        _silentDevice.WaitForExit();
         Rig.Dispose();
     }
 }
@@ -54,6 +67,8 @@ public class UsbTests : IClassFixture<UsbFixture>
         Assert.True(await _device.USB_IsConnected());
         Assert.Equal("COM7", RESettings.CurrentAppSettings.lastSerialPortId);
         Assert.Equal("COM7", _device.USB_CommDesc());
+        // The silent port, tried first, is not left open once another port is tried.
+        Assert.DoesNotContain(_usb.SilentPort, Directory.GetFiles("/proc/self/fd").Select(fd => new FileInfo(fd).LinkTarget));
     }
 
     [Fact]
@@ -70,6 +85,11 @@ public class UsbTests : IClassFixture<UsbFixture>
         Assert.NotEqual(0, putt.puttId);
         Assert.Equal(77, putt.speed);
         Assert.Equal(15, putt.dist2);
+
+        // A refused arm ends at the device's NAK and keeps its message.
+        SerialInterfaceResponse refused = await _device.USB_PuttReset("UP");
+        Assert.False(refused.success);
+        Assert.Equal("Unknown direction", refused.responseMsg);
     }
 
     [Fact]
@@ -115,8 +135,18 @@ public class UsbTests : IClassFixture<UsbFixture>
     [Fact]
     public async Task GreenSpeedIsSentOnlyInRange()
     {
-        Assert.True(await _device.USB_SetPuttSurfaceStimp(10.5));
-        Assert.Equal((10.5).ToString("0.#"), _tracker.Stimp);
+        // The value goes out with a dot whatever the culture.
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.True(await _device.USB_SetPuttSurfaceStimp(10.5));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+        Assert.Equal("10.5", _tracker.Stimp);
 
         int requests = _tracker.RequestCount;
         Assert.False(await _device.USB_SetPuttSurfaceStimp(4));

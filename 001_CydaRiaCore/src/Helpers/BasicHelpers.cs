@@ -189,7 +189,7 @@ public static class BasicHelpers
    public static double TruncateToHalfDecimal(double d)
    {
       double result = (double)Truncate(new decimal(d), 1);
-      if (result % 0.5 > 0)
+      if (result % 0.5 != 0)
       {
          result = (int)result;
       }
@@ -236,9 +236,9 @@ public static class BasicHelpers
       // prints "0\"".
       string buffer = Math.Abs(feet) > 0 ? feet.ToString() + "'" : string.Empty;
       if (buffer != string.Empty)
-         buffer += inches > 0 ? ("-" + inches.ToString() + "\"") : string.Empty;
+         buffer += inches != 0 ? ("-" + Math.Abs(inches).ToString() + "\"") : string.Empty;
       else
-         buffer += inches > 0 ? (inches.ToString() + "\"") : "0\"";
+         buffer += inches != 0 ? (inches.ToString() + "\"") : "0\"";
       return buffer;
    }
 
@@ -246,6 +246,11 @@ public static class BasicHelpers
    {
       int ft = (int)feet_with_fraction;
       int inch = (int)Math.Round((feet_with_fraction % 1) * 12, 0);
+      if (inch == 12)
+      {
+         ft++;
+         inch = 0;
+      }
       return (ft.ToString() + "'-" + inch.ToString() + "\"");
    }
 
@@ -266,7 +271,7 @@ public static class BasicHelpers
    public static double randomBetween(double min, double max, double fraction)
    {
       fraction = fraction == 0 ? 1.0 : Math.Abs(fraction);
-      double muliplier = fraction < 1 ? Math.Round(1.0 / fraction, 1) : fraction;
+      double muliplier = fraction < 1 ? Math.Round(1.0 / fraction, 1) : 1.0 / fraction;
 
       var randomgenerator = new Random();
       // The upper bound stays exclusive after scaling. For example, min 1, max 3 and fraction 0.5
@@ -276,7 +281,7 @@ public static class BasicHelpers
       if (fraction < 1.0)
          return Math.Round(randomvalue / muliplier, 1);
       else
-         return Math.Round(randomvalue / fraction);
+         return Math.Round(randomvalue * fraction);
    }
 
    public static double toRadians(double deg)
