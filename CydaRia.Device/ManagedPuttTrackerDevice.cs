@@ -151,14 +151,14 @@ namespace CydaRia.Device
         {
             // Polling starts stopped and is started only after a connection succeeds.
             puttCheckTimer = new RETimer();
-            puttCheckTimer.Interval = 3000;
+            puttCheckTimer.Interval = REConstants.DEFAULT_PUTT_CHECK_TIMER_VALUE;
             puttCheckTimer.AddElapsed(checkForNewPutt);
             puttCheckTimer.MasterStop();
 
             // Once started after a reported putt, this timer fires once after 5 seconds, stops
             // itself and resumes polling every 3 seconds.
             restartCheckingForPuttsTimer = new RETimer();
-            restartCheckingForPuttsTimer.Interval = 5000;
+            restartCheckingForPuttsTimer.Interval = REConstants.DEFAULT_NEXT_PUTT_TIMER_VALUE;
             restartCheckingForPuttsTimer.ClearElapsedEvents();
             restartCheckingForPuttsTimer.AddElapsed(restartCheckingForPutts);
 

@@ -816,7 +816,7 @@ namespace CydaRia.Device
             {
                 // A timeout yields zeroed putt data with id 0 and signal -90, so callers parse it
                 // like a real reply. success still reflects sinr.success.
-                retObj.responseValue = "{\"id\":0,\"speed_ips\":0,\"dist1_mm\":0,\"dist2_mm\":0,\"degOffCenter\":0,\"sensor1_reads\":0,\"sensor2_reads\":0,\"wifi_conn_status\":false,\"wifi_signal_strength\":-90,\"battery_charge_pct\":0}";
+                retObj.responseValue = REConstants.BLANK_LASTPUTT_RESPONSE_JSON;
             }
 
             return retObj;

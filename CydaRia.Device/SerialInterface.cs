@@ -280,9 +280,7 @@ namespace CydaRia.Device
             if (getResponse.timedout)
             {
                 getResponse.success = true;
-                getResponse.value = "{\"id\":0,\"speed_ips\":0,\"dist1_mm\":0,\"dist2_mm\":0,\"degOffCenter\":0," +
-                    "\"sensor1_reads\":0,\"sensor2_reads\":0,\"wifi_conn_status\":false,\"wifi_signal_strength\":-90," +
-                    "\"battery_charge_pct\":0}";
+                getResponse.value = REConstants.BLANK_LASTPUTT_RESPONSE_JSON;
             }
 
             return getResponse;
@@ -687,7 +685,7 @@ namespace CydaRia.Device
                         // DateTime ticks are 100 ns, so ms * 10000 gives ticks; a 31000 ms timeout
                         // puts the deadline 310,000,000 ticks ahead. The deadline is checked
                         // between reads, so the loop can run up to one 500 ms ReadTimeout past it.
-                        readTimeoutAtTicks = DateTime.Now.Ticks + (to * 10000);
+                        readTimeoutAtTicks = DateTime.Now.Ticks + (to * REConstants.TICKS_PER_MILLISECOND);
                         while (!retObj.success && DateTime.Now.Ticks < readTimeoutAtTicks)
                         {
                             try
@@ -732,7 +730,7 @@ namespace CydaRia.Device
                                         // If the 1 s pause carried the clock past the deadline,
                                         // one more 400 ms window (4,000,000 ticks) is granted so
                                         // the loop still makes one last read before giving up.
-                                        readTimeoutAtTicks = DateTime.Now.Ticks + (400 * 10000);
+                                        readTimeoutAtTicks = DateTime.Now.Ticks + (400 * REConstants.TICKS_PER_MILLISECOND);
                                     }
                                 }
                             }
@@ -782,7 +780,7 @@ namespace CydaRia.Device
 
                         // Same tick arithmetic as requestGET: a 35000 ms PUTTRESET timeout puts
                         // the deadline 350,000,000 ticks ahead.
-                        readTimeoutAtTicks = DateTime.Now.Ticks + (to * 10000);
+                        readTimeoutAtTicks = DateTime.Now.Ticks + (to * REConstants.TICKS_PER_MILLISECOND);
                         while (!retObj.success && DateTime.Now.Ticks < readTimeoutAtTicks)
                         {
                             try
@@ -845,7 +843,7 @@ namespace CydaRia.Device
                                     if (DateTime.Now.Ticks >= readTimeoutAtTicks)
                                     {
                                         // Same last-chance 400 ms extension as in requestGET.
-                                        readTimeoutAtTicks = DateTime.Now.Ticks + (400 * 10000);
+                                        readTimeoutAtTicks = DateTime.Now.Ticks + (400 * REConstants.TICKS_PER_MILLISECOND);
                                     }
                                 }
                             }
