@@ -115,39 +115,39 @@ namespace CydaRia.Core
         /// </summary>
         private static RELogInfo getLogInfo(RELogs log_reference)
         {
-            RELogInfo rtnList = new RELogInfo();
+            RELogInfo logInfo = new RELogInfo();
             if (activeLogs.ContainsKey(log_reference))
             {
-                rtnList = (RELogInfo)activeLogs[log_reference];
+                logInfo = (RELogInfo)activeLogs[log_reference];
             }
             else
             {
-                rtnList.enabled = true;
+                logInfo.enabled = true;
                 switch (log_reference)
                 {
                     case RELogs.DEVICE_SEARCH:
-                        rtnList.filename = "lastdevicesearch.log";
+                        logInfo.filename = "lastdevicesearch.log";
                         break;
                     case RELogs.DATABASE:
-                        rtnList.filename = "lastrundatabase.log";
+                        logInfo.filename = "lastrundatabase.log";
                         break;
                     case RELogs.CLOUD:
-                        rtnList.filename = "lastruncloud.log";
+                        logInfo.filename = "lastruncloud.log";
                         break;
                     case RELogs.GENERIC:
-                        rtnList.filename = "putttracker.log";
+                        logInfo.filename = "putttracker.log";
                         break;
                     case RELogs.GSPRO_CONNECTOR:
-                        rtnList.filename = "gsproconnector.log";
+                        logInfo.filename = "gsproconnector.log";
                         break;
                     default:
-                        rtnList.filename = "uncategorized.log";
+                        logInfo.filename = "uncategorized.log";
                         break;
                 }
-                rtnList.pathAndFile = Path.Combine(sLogFolder, rtnList.filename);
-                activeLogs.Add(log_reference, rtnList);
+                logInfo.pathAndFile = Path.Combine(sLogFolder, logInfo.filename);
+                activeLogs.Add(log_reference, logInfo);
             }
-            return rtnList;
+            return logInfo;
 
         }
 

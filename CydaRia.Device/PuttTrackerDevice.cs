@@ -366,7 +366,7 @@ namespace CydaRia.Device
                         if (consecutiveConnectFails >= 2)
                         {
                             // Trying flipping between hostname and IP if one of them doesn't work
-                            string ccFrom = rootUrl;
+                            string failedUrl = rootUrl;
                             if (activeConnectionMethod == ConnectionMethod.HTTP_HOSTNAME &&
                                 !hostIP.Equals(string.Empty))
                             {
@@ -382,9 +382,9 @@ namespace CydaRia.Device
 
                             // The URL is unchanged when no alternate address exists. In that case
                             // control falls through to return false without trying serial.
-                            if (!rootUrl.Equals(ccFrom))
+                            if (!rootUrl.Equals(failedUrl))
                             {
-                                updateAppStatus("Could not establish connection to device (" + ccFrom + "). Trying " + rootUrl);
+                                updateAppStatus("Could not establish connection to device (" + failedUrl + "). Trying " + rootUrl);
 
                                 await Task.Delay(300);
                                 drr = await httpRequest(reqPath);
@@ -590,14 +590,14 @@ namespace CydaRia.Device
         public async Task<CydaRiaPuttData> checkForNewPutt()
         {
 
-            CydaRiaPuttData ccPd = new CydaRiaPuttData();
+            CydaRiaPuttData puttData = new CydaRiaPuttData();
 
             string lastPuttDataString = string.Empty;
 
             ConnectionMethod cm = chooseThisConnectionMethod();
 
             assumeConnected = false;
-            ccPd.success = false;
+            puttData.success = false;
 
             // FOR HTTP Get Request
             if (cm != ConnectionMethod.SERIAL)
@@ -659,15 +659,15 @@ namespace CydaRia.Device
                     lastPuttResponse lpr =
                         JsonSerializer.Deserialize<lastPuttResponse>(lastPuttDataString);
 
-                    ccPd.puttId = lpr.id;
-                    ccPd.dist1 = lpr.dist1_mm;
-                    ccPd.dist2 = lpr.dist2_mm;
-                    ccPd.sensor1ballreads = lpr.sensor1_reads;
-                    ccPd.sensor2ballreads = lpr.sensor2_reads;
-                    ccPd.sensor2noballreads = lpr.sensor2_noballreads;
-                    ccPd.speed = lpr.speed_ips;
-                    ccPd.degOffCenter = lpr.degOffCenter;
-                    ccPd.success = true;
+                    puttData.puttId = lpr.id;
+                    puttData.dist1 = lpr.dist1_mm;
+                    puttData.dist2 = lpr.dist2_mm;
+                    puttData.sensor1ballreads = lpr.sensor1_reads;
+                    puttData.sensor2ballreads = lpr.sensor2_reads;
+                    puttData.sensor2noballreads = lpr.sensor2_noballreads;
+                    puttData.speed = lpr.speed_ips;
+                    puttData.degOffCenter = lpr.degOffCenter;
+                    puttData.success = true;
 
                     this.deviceStatusWiFiConnected = lpr.wifi_conn_status;
                     this.deviceStatusWiFiSignalStrength = lpr.wifi_signal_strength;
@@ -676,16 +676,16 @@ namespace CydaRia.Device
                 catch (Exception)
                 {
                     // Malformed JSON is swallowed, so callers see success=false and puttId 0.
-                    ccPd.puttId = 0;
+                    puttData.puttId = 0;
                 }
             }
             else if (activeConnectionMethod == ConnectionMethod.SERIAL)
             {
-                ccPd.success = assumeConnected;
-                ccPd.puttId = 0;
+                puttData.success = assumeConnected;
+                puttData.puttId = 0;
             }
 
-            return ccPd;
+            return puttData;
         }
 
 

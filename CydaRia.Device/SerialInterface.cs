@@ -105,7 +105,7 @@ namespace CydaRia.Device
 
         private bool isCH9102Device(string port_id)
         {
-            bool isArduino = false;
+            bool isCH9102 = false;
 
             RELogger.addEntry(RELogs.USB, "In isCH9102Device(): Checking to see if " + port_id + " is a CH9102 device...");
 
@@ -140,8 +140,8 @@ namespace CydaRia.Device
                         try
                         {
                             // Caption was upper-cased above, so this check ignores case.
-                            isArduino = caption.Contains("CH9102");
-                            if (!isArduino)
+                            isCH9102 = caption.Contains("CH9102");
+                            if (!isCH9102)
                             {
                                 RELogger.addEntry(RELogs.USB, "In isCH9102Device(): Found port_id = " + port_id +
                                     ", and it's caption is: " + caption + ", so it is NOT a CH9102 device.");
@@ -152,14 +152,14 @@ namespace CydaRia.Device
                                     ", and it's caption is: " + caption + ", so it IS a CH9102 device.");
                             }
                         }
-                        catch { isArduino = false; } // no, just ignore it.
+                        catch { isCH9102 = false; } // no, just ignore it.
 
                         break; // found our port, stop the device tree.
                     }
                 }
-                catch { isArduino = false; }
+                catch { isCH9102 = false; }
             }
-            return isArduino;
+            return isCH9102;
         }
 
         private bool isArduinoDeviceX(string port_id)

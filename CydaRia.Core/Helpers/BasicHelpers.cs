@@ -271,15 +271,15 @@ public static class BasicHelpers
    public static double randomBetween(double min, double max, double fraction)
    {
       fraction = fraction == 0 ? 1.0 : Math.Abs(fraction);
-      double muliplier = fraction < 1 ? Math.Round(1.0 / fraction, 1) : 1.0 / fraction;
+      double multiplier = fraction < 1 ? Math.Round(1.0 / fraction, 1) : 1.0 / fraction;
 
       var randomgenerator = new Random();
       // The upper bound stays exclusive after scaling. For example, min 1, max 3 and fraction 0.5
       // draw from 2..5, so the result is 1.0 to 2.5.
-      var randomvalue = randomgenerator.Next((int)(min * muliplier), (int)(max * muliplier));
+      var randomvalue = randomgenerator.Next((int)(min * multiplier), (int)(max * multiplier));
 
       if (fraction < 1.0)
-         return Math.Round(randomvalue / muliplier, 1);
+         return Math.Round(randomvalue / multiplier, 1);
       else
          return Math.Round(randomvalue * fraction);
    }
