@@ -225,7 +225,7 @@ namespace CydaRia.Core
         {
             if (!thisLogInfo.enabled)
                 return true;
-            bool result = false; ;
+            bool result = false;
             if (thisLogInfo.pathAndFile != string.Empty)
             {
                 System.IO.File.AppendAllText(thisLogInfo.pathAndFile, DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + ": " + message + "\n");
@@ -265,7 +265,7 @@ namespace CydaRia.Core
         {
             if (!thisLogInfo.enabled)
                 return true;
-            bool result = false;;
+            bool result = false;
             if (thisLogInfo.pathAndFile != String.Empty)
             {
                 string errMessage = "Experienced exception: " + ex.Message + "\n";

@@ -170,9 +170,7 @@ namespace CydaRia.Device
             }
             else
             {
-                // The inner assignment to rootUrl is redundant but harmless, since the outer
-                // assignment stores the same value.
-                rootUrl = hostIP.Equals(string.Empty) ? string.Empty : rootUrl = "http://" + hostIP;
+                rootUrl = hostIP.Equals(string.Empty) ? string.Empty : "http://" + hostIP;
 
                 if (activeConnectionMethod == ConnectionMethod.HTTP_HOSTNAME)
                 {
@@ -218,8 +216,6 @@ namespace CydaRia.Device
         /// </summary>
         public bool updatePreferredConnectionType (ConnectionType pref_conn_type)
         {
-            bool _success = true;
-
             preferredConnectionType = pref_conn_type;
 
             if (pref_conn_type == ConnectionType.USB)
@@ -238,7 +234,7 @@ namespace CydaRia.Device
                 }
             }
 
-            return (_success);
+            return (true);
         }
 
         /// <summary>
@@ -756,8 +752,7 @@ namespace CydaRia.Device
                 if (retObj.response.IsSuccessStatusCode)
                 {
                     retObj.success = true;
-                    string body = await retObj.response.Content.ReadAsStringAsync();
-                    retObj.responseBody = body;
+                    retObj.responseBody = await retObj.response.Content.ReadAsStringAsync();
                 }
                 else
                 {
@@ -849,7 +844,7 @@ namespace CydaRia.Device
             if (sinr.success)
             {
                 // Only the exact uppercase string "TRUE" counts as connected.
-                retObj.responseValue = (sinr.value == "TRUE") ? true : false;
+                retObj.responseValue = sinr.value == "TRUE";
                 retObj.success = true;
             }
 

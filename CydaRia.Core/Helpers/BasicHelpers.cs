@@ -218,7 +218,7 @@ public static class BasicHelpers
 
    public static double inchesToFeetWithFraction(int inches)
    {
-      return (double)(inches / 12.0); // eg 50 = 4'2"
+      return inches / 12.0; // eg 50 = 4'2"
    }
 
    public static string toFeetInchesString(int total_inches)
@@ -259,8 +259,7 @@ public static class BasicHelpers
    /// </summary>
    public static int randomBetween(int min, int max)
    {
-      var randomgenerator = new Random();
-      return randomgenerator.Next(min, max);
+      return new Random().Next(min, max);
    }
 
    /// <summary>
@@ -273,10 +272,9 @@ public static class BasicHelpers
       fraction = fraction == 0 ? 1.0 : Math.Abs(fraction);
       double multiplier = fraction < 1 ? Math.Round(1.0 / fraction, 1) : 1.0 / fraction;
 
-      var randomgenerator = new Random();
       // The upper bound stays exclusive after scaling. For example, min 1, max 3 and fraction 0.5
       // draw from 2..5, so the result is 1.0 to 2.5.
-      var randomvalue = randomgenerator.Next((int)(min * multiplier), (int)(max * multiplier));
+      var randomvalue = new Random().Next((int)(min * multiplier), (int)(max * multiplier));
 
       if (fraction < 1.0)
          return Math.Round(randomvalue / multiplier, 1);
@@ -409,33 +407,28 @@ public static class BasicHelpers
       {
          if (time_span.HasValue && time_span.Value.Days > 0)
          {
-            int days = time_span.Value.Days;
-            result = days.ToString() + "d";
+            result = time_span.Value.Days.ToString() + "d";
          }
          if (time_span.HasValue && time_span.Value.Hours > 0)
          {
             if (result.Length > 0)
             {
-               int hours = time_span.Value.Hours;
-               result = result + " : " + hours.ToString() + "h";
+               result = result + " : " + time_span.Value.Hours.ToString() + "h";
             }
             else
             {
-               int hours = time_span.Value.Hours;
-               result = result + hours.ToString() + "h";
+               result = result + time_span.Value.Hours.ToString() + "h";
             }
          }
          if (time_span.HasValue && time_span.Value.Minutes > 0)
          {
             if (result.Length > 0)
             {
-               int minutes = time_span.Value.Minutes;
-               result = result + " : " + minutes.ToString() + "m";
+               result = result + " : " + time_span.Value.Minutes.ToString() + "m";
             }
             else
             {
-               int minutes = time_span.Value.Minutes;
-               result = result + minutes.ToString() + "m";
+               result = result + time_span.Value.Minutes.ToString() + "m";
             }
          }
       }

@@ -155,7 +155,7 @@ public sealed class UpdateInstaller
       using var response = await _httpClient.GetAsync(downloadUri, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
       response.EnsureSuccessStatusCode();
       await using var downloadStream = await response.Content.ReadAsStreamAsync(cancellationToken);
-      // CreateNewfails if the file exists. The TryDelete above clears leftovers from an earlier
+      // CreateNew fails if the file exists. The TryDelete above clears leftovers from an earlier
       // run first.
       await using var fileStream = new FileStream(destinationPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 128 * 1024, useAsync: true);
       await downloadStream.CopyToAsync(fileStream, cancellationToken);
