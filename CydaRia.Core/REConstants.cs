@@ -97,7 +97,7 @@ public static class REConstants
    public const string ASSETFILE_SLOPEARROWS_OFF_BUTTON = "Button-SlopeArrows-Off.png";
 
    public const string ASSET_NOIMAGE_150 = "noImage150.png";
-   public const string ASSET_NOIMAGE_DEFAULT = "noImage150.png";
+   public const string ASSET_NOIMAGE_DEFAULT = ASSET_NOIMAGE_150;
 
    public const string TOCK_WAVE_FILENAME = "tock01.wav";
 

@@ -126,22 +126,22 @@ namespace CydaRia.Core
                 switch (log_reference)
                 {
                     case RELogs.DEVICE_SEARCH:
-                        logInfo.filename = "lastdevicesearch.log";
+                        logInfo.filename = RELogFilenames.DEVICE_SEARCH;
                         break;
                     case RELogs.DATABASE:
-                        logInfo.filename = "lastrundatabase.log";
+                        logInfo.filename = RELogFilenames.DATABASE;
                         break;
                     case RELogs.CLOUD:
-                        logInfo.filename = "lastruncloud.log";
+                        logInfo.filename = RELogFilenames.CLOUD;
                         break;
                     case RELogs.GENERIC:
-                        logInfo.filename = "putttracker.log";
+                        logInfo.filename = RELogFilenames.GENERIC;
                         break;
                     case RELogs.GSPRO_CONNECTOR:
-                        logInfo.filename = "gsproconnector.log";
+                        logInfo.filename = RELogFilenames.GSPRO_CONNECTOR;
                         break;
                     default:
-                        logInfo.filename = "uncategorized.log";
+                        logInfo.filename = RELogFilenames.UNKNOWN;
                         break;
                 }
                 logInfo.pathAndFile = Path.Combine(sLogFolder, logInfo.filename);
@@ -283,7 +283,7 @@ namespace CydaRia.Core
         /// Paths use Path.Combine, so a missing trailing separator in the folder does no harm.
         /// </summary>
         private static string sLogFolder = REPaths.LogsFolder;
-        private static string sLogPathAndFile = sLogFolder + "putttracker.log";
+        private static string sLogPathAndFile = sLogFolder + RELogFilenames.GENERIC;
         private static System.Collections.Hashtable activeLogs = new System.Collections.Hashtable();
 
         private RELogs thisLogReference;

@@ -21,35 +21,31 @@ public static class REPaths
     public static string ApplicationRoot => AppDomain.CurrentDomain.BaseDirectory;
 
     public static string AssetsFolder => Path.Combine(ApplicationRoot, "Assets");
-    /// <summary>
-    /// These relative paths are repeated as literals in StorageConstants and don't reference those
-    /// constants, so both must be changed together.
-    /// </summary>
-    public static string AvatarsFolder => Path.Combine(ApplicationRoot, "Assets\\avatars");
-    public static string BackgroundsFolder => Path.Combine(ApplicationRoot, "Assets\\backgrounds");
-    public static string ChallengesFolder => Path.Combine(ApplicationRoot, "challenges");
+    public static string AvatarsFolder => Path.Combine(ApplicationRoot, StorageConstants.AVATARS_ASSETS_PATH);
+    public static string BackgroundsFolder => Path.Combine(ApplicationRoot, StorageConstants.BACKGROUNDS_ASSETS_PATH);
+    public static string ChallengesFolder => Path.Combine(ApplicationRoot, StorageConstants.CHALLENGES_ASSETS_PATH);
 
     public static string RoamingAppData => Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 
     public static string AppDataFolder => Path.Combine(RoamingAppData, LegacyAppFolderName);
 
-    public static string DatabaseFolder => Path.Combine(AppDataFolder, "data");
-    public static string DatabaseFile => Path.Combine(DatabaseFolder, "cydariadata.db");
+    public static string DatabaseFolder => Path.Combine(AppDataFolder, StorageConstants.DATABASE_PATH);
+    public static string DatabaseFile => Path.Combine(DatabaseFolder, StorageConstants.DATABASE_DEFAULT_FILENAME);
 
-    public static string LogsFolder => Path.Combine(AppDataFolder, "logs");
-    public static string GolfersFolder => Path.Combine(AppDataFolder, "golfers");
-    public static string GolfersFile => Path.Combine(GolfersFolder, "golfers.json");
+    public static string LogsFolder => Path.Combine(AppDataFolder, StorageConstants.LOGS_PATH);
+    public static string GolfersFolder => Path.Combine(AppDataFolder, StorageConstants.GOLFERS_PATH);
+    public static string GolfersFile => Path.Combine(GolfersFolder, StorageConstants.GOLFERS_FILENAME);
     public static string AppSettingsFile => Path.Combine(AppDataFolder, "appsettings.json");
-    public static string KnownDevicesFile => Path.Combine(AppDataFolder, "knowndevices.json");
-    public static string UpdatesFolder => Path.Combine(AppDataFolder, "updates");
+    public static string KnownDevicesFile => Path.Combine(AppDataFolder, StorageConstants.KNOWNDEVICES_FILENAME);
+    public static string UpdatesFolder => Path.Combine(AppDataFolder, StorageConstants.UPDATES_PATH);
 
-    public static string CloudFolder => Path.Combine(AppDataFolder, "cloud");
-    public static string LastTokenFile => Path.Combine(CloudFolder, "lasttoken.txt");
-    public static string LastAuthedUserFile => Path.Combine(CloudFolder, "lastuser.json");
+    public static string CloudFolder => Path.Combine(AppDataFolder, StorageConstants.CLOUD_PATH);
+    public static string LastTokenFile => Path.Combine(CloudFolder, StorageConstants.LAST_TOKEN_FILENAME);
+    public static string LastAuthedUserFile => Path.Combine(CloudFolder, StorageConstants.LAST_AUTHED_USER_FILENAME);
 
-    public static string GSProConnectorsFolder => Path.Combine(AppDataFolder, "GSProConnector");
-    public static string GSProConnectorSettingsFile => Path.Combine(GSProConnectorsFolder, "GSProConnectorSettings.json");
-    public static string GSProConnectorKnownRelayConnectorsFile => Path.Combine(GSProConnectorsFolder, "KnownRelayConnectors.json");
+    public static string GSProConnectorsFolder => Path.Combine(AppDataFolder, StorageConstants.GSPRO_CONNECTOR_PATH);
+    public static string GSProConnectorSettingsFile => Path.Combine(GSProConnectorsFolder, StorageConstants.GSPRO_CONNECTOR_SETTINGS_FILENAME);
+    public static string GSProConnectorKnownRelayConnectorsFile => Path.Combine(GSProConnectorsFolder, StorageConstants.GSPRO_CONNECTOR_KNOWNRELAYS_FILENAME);
 
     /// <summary>Ensures user folders exist. Safe to call repeatedly.</summary>
     public static void EnsureCreated()
@@ -75,8 +71,8 @@ public static class REPaths
 
     public static string AppWindowIconPath => Path.Combine(AssetsFolder, "mainappwindow.ico");
 
-    public static string BackgroundsPath => Path.Combine(BackgroundsFolder, "backgrounds.json");
-    public static string AvatarsFilePath => Path.Combine(AvatarsFolder, "avatars.json");
-    public static string ChallengeSummariesPath => Path.Combine(ChallengesFolder, "challenges.json");
-    public static string MPChallengeSummariesPath => Path.Combine(ChallengesFolder, "challenges-xp.json");
+    public static string BackgroundsPath => Path.Combine(BackgroundsFolder, StorageConstants.BACKGROUNDS_ASSETS_FILENAME);
+    public static string AvatarsFilePath => Path.Combine(AvatarsFolder, StorageConstants.AVATARS_ASSETS_FILENAME);
+    public static string ChallengeSummariesPath => Path.Combine(ChallengesFolder, StorageConstants.CHALLENGES_ASSETS_FILENAME);
+    public static string MPChallengeSummariesPath => Path.Combine(ChallengesFolder, StorageConstants.MP_CHALLENGES_SUMMARIES_FILENAME);
 }

@@ -8,8 +8,8 @@ public static class StorageConstants
     //Avatars and Background Assets Paths
     public const string AVATARS_ASSETS_PATH = "Assets\\avatars";
     /// <summary>
-    /// These are relative to the app base directory and must match the literals in
-    /// REPaths.AvatarsFolder and AvatarsFilePath.
+    /// These are relative to the app base directory; REPaths.AvatarsFolder and AvatarsFilePath
+    /// are built from them.
     /// </summary>
     public const string AVATARS_ASSETS_FILENAME = "avatars.json";
     public const string BACKGROUNDS_ASSETS_PATH = "Assets\\backgrounds";
@@ -46,8 +46,8 @@ public static class StorageConstants
     // User data paths
     public const string GOLFERS_PATH = "golfers";
     /// <summary>
-    /// These names are relative to REPaths.AppDataFolder and are repeated there as literals.
-    /// Renaming only one side splits where the files are read and where they are written.
+    /// These names are relative to REPaths.AppDataFolder, whose user data paths are built from
+    /// them.
     /// </summary>
     public const string GOLFERS_FILENAME = "golfers.json";
     public const string KNOWNDEVICES_FILENAME = "knowndevices.json";
